@@ -74,17 +74,17 @@ namespace Solberen.Model
         /// </summary>
         uint AddTransfer(uint refToOrganization, uint refToPartner, string receiverLogin, string accountName, decimal sum, string desc, DateTime date, string user);
         uint AddInnerTransfer(uint refToOrganization, string accountName, TransferDirection transferDirection, uint refToPartner, uint refToDocument, uint refToPayment, string article, DateTime transderDate,
-            decimal sum, PaymentMethod paymentMethod, string comment, string documentType, string user);
+            decimal sum, PaymentMethod paymentMethod, string comment, string documentType = null, string paymentUser = null);
         uint CreateExpectedPayment(string accountName, DateTime date, TransferDirection direction, uint refToOrganization,
             uint refToOrganizationSource, uint refToPartner, uint refToDocument, string article, decimal sum,
             string comment, string documentType, string user);
         IEnumerable<MoneyOperation> GetMoneyOperations(uint refToPartner, DateTime? begin, DateTime? end, string filter);
         /// <summary>
         /// This overload narrows by partner, an optional order and a filter string; the overload
-        /// below takes only the account name and dates.
+        /// below takes only the account name and optional dates.
         /// </summary>
         IEnumerable<InnerTransfer> GetInnerTransfers(uint refToPartner, string accountName, DateTime? begin, DateTime? end, uint? refToOrder, string filter);
-        IEnumerable<InnerTransfer> GetInnerTransfers(string accountName, DateTime? begin, DateTime? end);
+        IEnumerable<InnerTransfer> GetInnerTransfers(string accountName, DateTime? begin = null, DateTime? end = null);
         #endregion finances
 
         #region product
@@ -165,10 +165,10 @@ namespace Solberen.Model
 
         InvestProgram GetInvestProgram(uint id);
         /// <summary>
-        /// Only the starting place and starting level are required; КоличествоУровнейВниз defaults
-        /// to 0 and КодПрограммы is optional.
+        /// Only the starting place is required; НомерНачальногоУровня and КоличествоУровнейВниз
+        /// default to 0 and КодПрограммы is optional.
         /// </summary>
-        List<T> CacheBinarySubtree<T>(uint СсылкаНаМестоАгента, int НомерНачальногоУровня, int КоличествоУровнейВниз = 0, string КодПрограммы = "") where T : MarketingPlace, new();
+        List<T> CacheBinarySubtree<T>(uint СсылкаНаМестоАгента, int НомерНачальногоУровня = 0, int КоличествоУровнейВниз = 0, string КодПрограммы = "") where T : MarketingPlace, new();
         /// <summary>
         /// ВерхушкаСтруктуры is optional and defaults to 0.
         /// </summary>

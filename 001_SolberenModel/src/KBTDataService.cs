@@ -383,11 +383,11 @@ namespace Solberen.Model
         /// <summary>
         /// Добавляет внутренний перевод
         /// </summary>
-        public uint AddInnerTransfer(uint refToOrganization, string accountName, TransferDirection transferDirection, uint refToPartner, uint refToDocument, uint refToPayment, string article, DateTime transderDate, decimal sum, PaymentMethod paymentMethod, string comment, string documentType, string user)
+        public uint AddInnerTransfer(uint refToOrganization, string accountName, TransferDirection transferDirection, uint refToPartner, uint refToDocument, uint refToPayment, string article, DateTime transderDate, decimal sum, PaymentMethod paymentMethod, string comment, string documentType = null, string paymentUser = null)
         {
             using (var ds = new WebDataClient())
             {
-                return ds.AddInnerTransfer(accountName, transferDirection, refToOrganization, refToPartner, refToDocument, refToPayment, article, transderDate, Convert.ToDouble(sum), paymentMethod, comment, documentType, user);
+                return ds.AddInnerTransfer(accountName, transferDirection, refToOrganization, refToPartner, refToDocument, refToPayment, article, transderDate, Convert.ToDouble(sum), paymentMethod, comment, documentType, paymentUser);
             }
         }
 
@@ -505,7 +505,7 @@ namespace Solberen.Model
         /// <summary>
         /// Возвращает операции с внутренним счетом
         /// </summary>
-        public IEnumerable<InnerTransfer> GetInnerTransfers(string accountName, DateTime? begin, DateTime? end)
+        public IEnumerable<InnerTransfer> GetInnerTransfers(string accountName, DateTime? begin = null, DateTime? end = null)
         {
             var query = CreateQueryItem<InnerTransfer>("ВнутреннийПеревод", Level.Deepest);
 
@@ -1251,7 +1251,7 @@ namespace Solberen.Model
         /// 
         /// Работа ведется только до окончательного заполнения последнего уровня (если он строго бинарный).
         /// </summary>
-        public List<T> CacheBinarySubtree<T>(uint СсылкаНаМестоАгента, int НомерНачальногоУровня, int КоличествоУровнейВниз = 0, string КодПрограммы = "") where T : MarketingPlace, new()
+        public List<T> CacheBinarySubtree<T>(uint СсылкаНаМестоАгента, int НомерНачальногоУровня = 0, int КоличествоУровнейВниз = 0, string КодПрограммы = "") where T : MarketingPlace, new()
         {
             var result = new List<T>();
             var parentIds = new Dictionary<uint, int>();
