@@ -783,6 +783,7 @@ namespace Solberen.Model
 
                 props.Add("СсылкаНаКонтрагента", refToPartner);
                 props.Add("СсылкаНаЗаказ", refToOrder);
+                props.Add("Направление", "Расход");
                 props.Add("ТипЦен", priceType);
                 props.Add("ДатаОформления", date);
 

@@ -455,9 +455,7 @@ namespace Solberen.Marketing
             // an ЛС place, ensures a ПП place and credits qualification points.
             PaymentMethod СпособОплатыЗаказа;
             Individual partner;
-            // Left empty for bank and cash payments; only the two internal methods set the account
-            // to debit.
-            string имяСчетаСписанияСуммы = "";
+            string имяСчетаСписанияСуммы;
             using (var client = new WebDataClient())
             {
                 var order = client.GetValues(СсылкаНаЗаказ,
@@ -477,28 +475,7 @@ namespace Solberen.Marketing
                 // exceptions and descriptions.
                 var lang = DataService.GetPartnerLanguageCode(order.ValueOf<uint>("СсылкаНаКонтрагента"));
 
-                // Both internal options map to PaymentMethod.ВнутреннийСчет and differ only in the
-                // account debited. Any other string, including an empty one, ends in the exception
-                // below.
-                if (СпособОплаты == "Безналичный перевод")
-                    СпособОплатыЗаказа = PaymentMethod.Безналичными;
-                else if (СпособОплаты == "Наличные")
-                    СпособОплатыЗаказа = PaymentMethod.Наличными;
-                else if (СпособОплаты == "Внутренний счет" || СпособОплаты == DefaultAccount)
-                {
-                    СпособОплатыЗаказа = PaymentMethod.ВнутреннийСчет;
-                    имяСчетаСписанияСуммы = DefaultAccount;
-                }
-                else if (СпособОплаты == "Счет вознаграждений" ||
-                         СпособОплаты == "Остаток.Вознаграждения")
-                {
-                    СпособОплатыЗаказа = PaymentMethod.ВнутреннийСчет;
-                    имяСчетаСписанияСуммы = "Остаток.Вознаграждения";
-                }
-                else
-                {
-                    throw new Exception(MessagesDictionary.PaymentMethodNotAvailible[lang]);
-                }
+                СпособОплатыЗаказа = ОпределитьСпособОплаты(СпособОплаты, lang, out имяСчетаСписанияСуммы);
 
                 // The payment is registered under the order's own organisation. The debit below
                 // uses the partner's organisation instead.
@@ -609,7 +586,7 @@ namespace Solberen.Marketing
                 q.AddPlace(СсылкаНаЗаказ, 1, 1);
 
                 var items = client.Search(q);
-                if (items.ResultCount() <= 0)
+                if (items.ResultCount() > 0)
                 {
                     //Проводим создание проданных товаров 
                     var productItems = items.ResultItems().Select(p => new ProductItem
@@ -658,6 +635,41 @@ namespace Solberen.Marketing
                     НачислитьБаллыКвалификации(partner.id_object, СсылкаНаЗаказ, rewardSum, MessagesDictionary.PointsForPaidOrder[partner.LanguageCode]);
                 }
             }
+        }
+
+        /// <summary>
+        /// Maps the payment string of ОплатитьЗаказ and ОплатитьРекламныйСборЛС to a payment method
+        /// and the account to debit.
+        /// </summary>
+        private PaymentMethod ОпределитьСпособОплаты(string СпособОплаты, string lang, out string имяСчетаСписанияСуммы)
+        {
+            PaymentMethod СпособОплатыЗаказа;
+            // Left empty for bank and cash payments; only the two internal methods set the account
+            // to debit.
+            имяСчетаСписанияСуммы = "";
+            // Both internal options map to PaymentMethod.ВнутреннийСчет and differ only in the
+            // account debited. Any other string, including an empty one, ends in the exception
+            // below.
+            if (СпособОплаты == "Безналичный перевод")
+                СпособОплатыЗаказа = PaymentMethod.Безналичными;
+            else if (СпособОплаты == "Наличные")
+                СпособОплатыЗаказа = PaymentMethod.Наличными;
+            else if (СпособОплаты == "Внутренний счет" || СпособОплаты == DefaultAccount)
+            {
+                СпособОплатыЗаказа = PaymentMethod.ВнутреннийСчет;
+                имяСчетаСписанияСуммы = DefaultAccount;
+            }
+            else if (СпособОплаты == "Счет вознаграждений" ||
+                     СпособОплаты == "Остаток.Вознаграждения")
+            {
+                СпособОплатыЗаказа = PaymentMethod.ВнутреннийСчет;
+                имяСчетаСписанияСуммы = "Остаток.Вознаграждения";
+            }
+            else
+            {
+                throw new Exception(MessagesDictionary.PaymentMethodNotAvailible[lang]);
+            }
+            return СпособОплатыЗаказа;
         }
 
         /// <summary>
@@ -803,10 +815,10 @@ namespace Solberen.Marketing
                 var ссылкаНаКонтрагента = (uint)(контрагент?.id_object ?? 0);
                 if (ссылкаНаКонтрагента == 0)
                 {
-                    // For a coupon code, the owner of the coupon becomes the buyer, but контрагент
-                    // stays null.
+                    // For a coupon code, the owner of the coupon becomes the buyer.
                     var купон = DataService.GetCouponByPromoCode(Промокод);
                     ссылкаНаКонтрагента = купон?.RefToPartner ?? 0;
+                    контрагент = DataService.GetClient(ссылкаНаКонтрагента);
                 }
 
                 if (ссылкаНаКонтрагента == 0)
@@ -1574,8 +1586,54 @@ namespace Solberen.Marketing
 
         #region Заявка на оплату взносов ЛС от партнеров
 
+        /// <summary>
+        /// Заявка партнера на оплату ежемесячного взноса ЛС указанным способом оплаты.
+        /// </summary>
+        /// <param name="СсылкаНаКонтрагента">Ссылка на партнера.</param>
+        /// <param name="СпособОплаты">Способ оплаты, те же значения, что и в ОплатитьЗаказ.</param>
         public void ОплатитьРекламныйСборЛС(uint СсылкаНаКонтрагента, string СпособОплаты)
         {
+            // The partner's own form of ОплатитьЕжемесячныеВзносыЛС: one monthly fee is paid, the
+            // programme is extended by one month and one partner bonus round is paid. A partner
+            // without a first ЛС place is not charged.
+            using (var client = new WebDataClient())
+            {
+                var lang = DataService.GetPartnerLanguageCode(СсылкаНаКонтрагента);
+                var СпособОплатыВзноса = ОпределитьСпособОплаты(СпособОплаты, lang, out var имяСчетаСписанияСуммы);
+
+                lock (lockObject)
+                {
+                    var partner = DataService.GetClient(СсылкаНаКонтрагента);
+                    var СсылкаНаМесто = partner.RefToPlaceLS1.GetValueOrDefault();
+                    if (СсылкаНаМесто == 0)
+                    {
+                        return;
+                    }
+
+                    // The balance of the account to debit must cover the fee, as in ОплатитьЗаказ.
+                    var баланс = имяСчетаСписанияСуммы == DefaultAccount ? partner.Ballance_InnerAccount : partner.Ballance_RewardsAccount;
+                    if (СпособОплатыВзноса == PaymentMethod.ВнутреннийСчет && баланс.GetValueOrDefault() < ЕжемесячныйВзносЛС)
+                    {
+                        throw new Exception("Недостаточно средств на счете!");
+                    }
+
+                    var ref_org = client.GetValue<uint?>(СсылкаНаКонтрагента, "СсылкаНаОрганизацию") ?? _КОМПАНИЯ;
+                    var refPayment = client.AddPayment(TransferDirection.Приход, ref_org, СсылкаНаКонтрагента, СсылкаНаМесто,
+                        "Ежемесячный взнос", DateTime.Now, (double)ЕжемесячныйВзносЛС, СпособОплатыВзноса, RateOfNDS.БезНДС,
+                        "Оплата ежемесячного взноса по Партнерской программе", _ПОЛЬЗОВАТЕЛЬ);
+
+                    // Bank and cash payments are recorded without a debit.
+                    if (СпособОплатыВзноса == PaymentMethod.ВнутреннийСчет)
+                    {
+                        DataService.AddInnerTransfer(ref_org, имяСчетаСписанияСуммы, TransferDirection.Расход, СсылкаНаКонтрагента,
+                            СсылкаНаМесто, refPayment, "Ежемесячный взнос", DateTime.Now, ЕжемесячныйВзносЛС, PaymentMethod.ВнутреннийСчет,
+                            "Оплата ежемесячного взноса по Партнерской программе", paymentUser: _ПОЛЬЗОВАТЕЛЬ);
+                    }
+
+                    ПродлитьПрограммуЛС(СсылкаНаКонтрагента, 1);
+                    НачислитьПартнерскийБонусЛС(СсылкаНаМесто, ref_org);
+                }
+            }
         }
 
         #endregion
