@@ -2879,8 +2879,8 @@ namespace Solberen.Marketing
             using (var client = new WebDataClient())
             {
                 // Ordering by hash processes parents before their children, as the StartsWith
-                // checks in this class assume, so each child builds on its parent's code already
-                // updated in memory.
+                // checks in this class assume, so each child builds on its parent's code and depth
+                // already updated in memory.
                 foreach (var item in структура.OrderBy(p => p.hash))
                 {
                     // The occupied count is the number of children found in the loaded subtree.
@@ -2893,10 +2893,11 @@ namespace Solberen.Marketing
                         // Any positive position becomes 1, so positions end up as 0 or 1.
                         item.Sort_Position = item.Sort_Position > 0 ? 1 : 0;
                         item.PlaceHashCode = parent.PlaceHashCode + item.Sort_Position.ToString();
+                        item.Deep = parent.Deep + 1;
                         var param = new Dictionary<string, object>()
 					    {
 						    { "ХэшКод", item.PlaceHashCode },
-						    { "Глубина", parent.Deep + 1 },
+						    { "Глубина", item.Deep },
 						    { "ЗанятоМест", mesta },
 						    { "Сортировка.Позиция", item.Sort_Position },
 						    { "СсылкаНаВышестоящего", item.id_parent },
