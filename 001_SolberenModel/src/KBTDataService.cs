@@ -217,7 +217,7 @@ namespace Solberen.Model
         /// </summary>
         public IEnumerable<Purchase> GetPurchaseses(uint id_client)
         {
-            var query = CreateQueryItem<ProductMoving>("ПродажаТовара", Level.Deepest);
+            var query = CreateQueryItem<Purchase>("ПродажаТовара", Level.Deepest);
 
             query.AddConditionItem(Union.None, "СсылкаНаКонтрагента", Operator.Equal, id_client);
 
@@ -606,7 +606,7 @@ namespace Solberen.Model
         /// </summary>
         public T GetPlace<T>(uint id_place) where T : MarketingPlace, new()
         {
-            var query = CreateQueryItem<MarketingPlace>("МаркетинговоеМесто", Level.Deepest);
+            var query = CreateQueryItem<T>("МаркетинговоеМесто", Level.Deepest);
 
             query.AddConditionItem(Union.None, "id_object", Operator.Equal, id_place);
 
@@ -618,7 +618,7 @@ namespace Solberen.Model
         /// </summary>
         public IEnumerable<T> GetPlaces<T>(uint refToMarketing) where T : MarketingPlace, new()
         {
-            var query = CreateQueryItem<MarketingPlace>("МаркетинговоеМесто", Level.Deepest);
+            var query = CreateQueryItem<T>("МаркетинговоеМесто", Level.Deepest);
 
             query.AddConditionItem(Union.None, "СсылкаНаМаркетинг", Operator.Equal, refToMarketing);
 
@@ -658,7 +658,7 @@ namespace Solberen.Model
         /// </summary>
         public IEnumerable<T> GetPlaces<T>(uint refToMarketing, uint refToPartner) where T : MarketingPlace, new()
         {
-            var query = CreateQueryItem<MarketingPlace>("МаркетинговоеМесто", Level.Deepest);
+            var query = CreateQueryItem<T>("МаркетинговоеМесто", Level.Deepest);
 
             query.AddConditionItem(Union.None, "СсылкаНаМаркетинг", Operator.Equal, refToMarketing);
             query.AddConditionItem(Union.And, "СсылкаНаКонтрагента", Operator.Equal, refToPartner);

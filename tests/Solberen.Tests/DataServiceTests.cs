@@ -111,6 +111,7 @@ namespace Solberen.Tests
             var moving = Assert.Single(w.Data.GetValueMovings(DateTime.Now.AddMinutes(1)));
             Assert.Equal((points, (uint?)World.RootPP), (moving.id_object, moving.RefToPlace));
             Assert.Equal(new[] { w.Product }, w.Data.GetProductMovingItems(partner, null, null).Select(i => i.RefToProduct.Value));
+            Assert.Equal(partner, Assert.Single(w.Data.GetPurchaseses(partner)).IdClient);
         }
 
         [Fact]
@@ -164,7 +165,10 @@ namespace Solberen.Tests
             Assert.Equal((false, 3), (w.Get<bool>(place, "Активно"), w.Get<int>(place, "КоличествоШагов")));
             w.Data.SetPlaceNumberOfOccupiedPlaces(place, null);
             Assert.Null(w.Data.GetPlace<MarketingPlace>(place).NumberOfOccupiedPlaces);
-            Assert.Equal(new[] { place }, w.Data.GetPlaces<MarketingPlace>(51287, partner).Select(p => p.id_object));
+            w.Client.SetObjectValue(partner, "Остаток.Квалификация", 32.5M);
+            Assert.Equal(32.5M, w.Data.GetPlace<MarketingPlacePP>(place).Ballance_Qualification);
+            Assert.Equal(new[] { (place, (decimal?)32.5M) }, w.Data.GetPlaces<MarketingPlacePP>(51287, partner).Select(p => (p.id_object, p.Ballance_Qualification)));
+            Assert.Equal(32.5M, w.Data.GetPlaces<MarketingPlacePP>(51287).Single(p => p.id_object == place).Ballance_Qualification);
         }
 
         [Fact]
