@@ -2481,7 +2481,7 @@ namespace Solberen.Marketing
             // Runs the activity and passive-income accruals for one calendar month and records the
             // outcome as a process. Errors end the process with the stack trace and are not
             // rethrown.
-            var processId = DataService.StartProcess($"Начисление вознаграждений ПП {DateTime.Today:d}", user);
+            var processId = DataService.StartProcess($"Начисление вознаграждений ЛС {DateTime.Today:d}", user);
             try
             {
 
@@ -2869,8 +2869,9 @@ namespace Solberen.Marketing
         }
 
         /// <summary>
-        /// Rebuilds ХэшКод, depth, position, occupied count, parent and root reference for every
-        /// place under the given root, and the occupied count of the root itself.
+        /// Rebuilds ХэшКод, depth, position, occupied count and parent for every place under the
+        /// given root, carries the root's own root reference down to them, and writes the
+        /// occupied count of the root itself.
         /// </summary>
         private void ПересчитатьПараметрыДерева(uint КореньСтруктуры)
         {
@@ -2879,8 +2880,8 @@ namespace Solberen.Marketing
             using (var client = new WebDataClient())
             {
                 // Ordering by hash processes parents before their children, as the StartsWith
-                // checks in this class assume, so each child builds on its parent's code and depth
-                // already updated in memory.
+                // checks in this class assume, so each child builds on its parent's code, depth
+                // and root reference already updated in memory.
                 foreach (var item in структура.OrderBy(p => p.hash))
                 {
                     // The occupied count is the number of children found in the loaded subtree.
@@ -2894,6 +2895,7 @@ namespace Solberen.Marketing
                         item.Sort_Position = item.Sort_Position > 0 ? 1 : 0;
                         item.PlaceHashCode = parent.PlaceHashCode + item.Sort_Position.ToString();
                         item.Deep = parent.Deep + 1;
+                        item.RefToRoot = parent.RefToRoot;
                         var param = new Dictionary<string, object>()
 					    {
 						    { "ХэшКод", item.PlaceHashCode },
@@ -2901,7 +2903,7 @@ namespace Solberen.Marketing
 						    { "ЗанятоМест", mesta },
 						    { "Сортировка.Позиция", item.Sort_Position },
 						    { "СсылкаНаВышестоящего", item.id_parent },
-						    { "СсылкаНаКорень", КореньСтруктуры }
+						    { "СсылкаНаКорень", item.RefToRoot }
 					    };
                         client.SetObjectValues(item.id_object, param);
                     }

@@ -120,6 +120,7 @@ namespace Solberen.Tests
             Assert.True(w.Get<bool>(w.Get<uint>(b, "ЛС.АктивноеМесто1"), "Оплачен"));
             var process = w.Find("Процесс")[0].Value<uint>("id_object");
             Assert.Equal("Завершен", w.Get<string>(process, "Статус"));
+            Assert.StartsWith("Начисление вознаграждений ЛС ", w.Get<string>(process, "Название"));
         }
 
         [Fact]

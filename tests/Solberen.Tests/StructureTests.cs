@@ -41,14 +41,16 @@ namespace Solberen.Tests
             var left = w.Service.СоздатьНеактивноеМестоПП(w.Partner(), top);
             var right = w.Service.СоздатьНеактивноеМестоПП(w.Partner(), top);
             var below = w.Service.СоздатьНеактивноеМестоПП(w.Partner(), right);
+            var stay = w.Service.СоздатьНеактивноеМестоПП(w.Partner(), left);
 
             w.Service.ИзменитьСпонсораМеста(right, left);
 
             Assert.Equal((left, left), (w.Get<uint>(right, "id_parent"), w.Get<uint>(right, "СсылкаНаВышестоящего")));
-            Assert.Equal("1000", w.Get<string>(right, "ХэшКод"));
-            Assert.Equal(("10000", 4), (w.Get<string>(below, "ХэшКод"), w.Get<int>(below, "Глубина")));
+            Assert.Equal("1001", w.Get<string>(right, "ХэшКод"));
+            Assert.Equal(("10010", 4), (w.Get<string>(below, "ХэшКод"), w.Get<int>(below, "Глубина")));
             Assert.Equal(1, w.Get<int>(top, "ЗанятоМест"));
-            Assert.Equal(1, w.Get<int>(left, "ЗанятоМест"));
+            Assert.Equal(2, w.Get<int>(left, "ЗанятоМест"));
+            Assert.Equal((World.RootPP, World.RootPP, World.RootPP), (w.Get<uint>(right, "СсылкаНаКорень"), w.Get<uint>(below, "СсылкаНаКорень"), w.Get<uint>(stay, "СсылкаНаКорень")));
             Assert.StartsWith(w.Get<string>(left, "hash"), w.Get<string>(below, "hash"));
         }
 
