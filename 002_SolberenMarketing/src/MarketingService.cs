@@ -940,12 +940,13 @@ namespace Solberen.Marketing
         {
             // Places the partner directly under the given sponsor place without any search and
             // marks the new place as Промо. Its position is the sponsor's current occupied count.
+            // The checks, the insert and the count run under PPStructureLock, as in СоздатьМестоПП.
             using (var client = new WebDataClient())
+            lock (PPStructureLock)
             {
                 //Место в ПП должно отсутствовать
                 var данныеКонтрагента = client.GetValues(СсылкаНаКонтрагента, "ПП.СсылкаНаМесто", "Название");
-                // The partner must not already have a ПП place; this check and the insert are not
-                // under PPStructureLock.
+                // The partner must not already have a ПП place.
                 if (данныеКонтрагента.ValueOf<uint>("ПП.СсылкаНаМесто") > 0)
                 {
                     throw new Exception("Место в ПП уже существует.");
@@ -2342,9 +2343,11 @@ namespace Solberen.Marketing
                             if (dirt == "Расход" && платеж != расход) param.Add("СуммаРасход", платеж);
                             if(dirt == "Расход" && приход !=0) param.Add("СуммаПриход", null);
 
-                            // The running balance uses the column values as read, before the
-                            // normalisation above. For example, a total of 100 with Приход 50
+                            // The running balance uses the columns as normalised above. For
+                            // example, a total of 100 with an income of 50 whose Приход is empty
                             // gives 150.
+                            if (dirt == "Приход") { приход = платеж; расход = 0; }
+                            if (dirt == "Расход") { расход = платеж; приход = 0; }
                             var oct = look[cli] + приход - расход;
                             if (oct != остаток)
                             {

@@ -118,12 +118,13 @@ namespace Solberen.Tests
             w.Data.AddInnerTransfer(World.Company, World.Inner, TransferDirection.Приход, partner, 0, 0, "", new DateTime(2026, 1, 1), 100, PaymentMethod.ВнутреннийСчет, "");
             var debit = w.Data.AddInnerTransfer(World.Company, World.Inner, TransferDirection.Расход, partner, 0, 0, "", new DateTime(2026, 2, 1), 30, PaymentMethod.ВнутреннийСчет, "");
             w.Client.SetObjectValue(debit, "СуммаОстатокНаСчете", 0M);
+            w.Client.SetObjectValue(debit, "СуммаРасход", null);
             w.Client.SetObjectValue(partner, World.Inner, 999M);
             w.Client.SetObjectValue(partner, "Остаток.Вознаграждения", 5M);
 
             Assert.Equal(2, w.Service.UpdateBalances(partner));
 
-            Assert.Equal(70M, w.Get<decimal>(debit, "СуммаОстатокНаСчете"));
+            Assert.Equal((30M, 70M), (w.Get<decimal>(debit, "СуммаРасход"), w.Get<decimal>(debit, "СуммаОстатокНаСчете")));
             Assert.Equal((70M, 0M), (w.Get<decimal>(partner, World.Inner), w.Get<decimal>(partner, "Остаток.Вознаграждения")));
         }
 
