@@ -64,7 +64,7 @@ namespace Solberen.Model
                 props.Add("Пароль", password);
                 props.Add("Роль.Клиент", true);
                 props.Add("ТранзакционныйПароль", password);
-                props.Add("СсылкаНаСпонсора", inviter.id_object);
+                props.Add("СсылкаНаСпонсора", inviter?.id_object);
                 props.Add("РедакторОбъекта", user); //Кто создал клиента
 
                 return ds.InsertObject(inviter_id, "ФизическоеЛицо", props);
@@ -576,7 +576,7 @@ namespace Solberen.Model
 
             if (item != null)
             {
-                price = item.Price.Value;
+                price = item.Price.GetValueOrDefault();
             }
 
             return price;
@@ -723,7 +723,7 @@ namespace Solberen.Model
             {
                 if (place.RefToParent != refToParent)
                 {
-                    ds.UpdateObjectParent(id_object, refToParent.Value);
+                    ds.UpdateObjectParent(id_object, refToParent ?? place.RefToMarketingPlan.GetValueOrDefault());
                 }
 
                 var props = new Dictionary<string, object>();
