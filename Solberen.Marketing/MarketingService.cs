@@ -1975,7 +1975,7 @@ namespace Solberen.Marketing
                     СсылкаНаМесто,
                     Сумма * ПроцентБонусаПерсональныйКуратор[Уровень],
                     "Бонус Персональный куратор",
-                    string.Format(MessagesDictionary.PersonalСuratorLS[Спонсор.LanguageCode], Уровень + 1, СсылкаНаКонтрагента)
+                    string.Format(MessagesDictionary.PersonalCuratorLS[Спонсор.LanguageCode], Уровень + 1, СсылкаНаКонтрагента)
                     );
                 Уровень++;
             }
@@ -2290,7 +2290,7 @@ namespace Solberen.Marketing
                 int balChange = 0;
                 int plBalChange = 0;
 
-                Dictionary<string, Dictionary<uint, decimal>> has = new Dictionary<string, Dictionary<uint, decimal>>();
+                Dictionary<string, Dictionary<uint, decimal>> balances = new Dictionary<string, Dictionary<uint, decimal>>();
 
                 // The client is built from the server, domain and login settings in the
                 // application configuration, rather than with the default constructor.
@@ -2318,7 +2318,7 @@ namespace Solberen.Marketing
                     foreach (var b in gr)
                     {
                         Dictionary<uint, decimal> look = new Dictionary<uint, decimal>();
-                        has.Add(b.Key, look);
+                        balances.Add(b.Key, look);
                         foreach (var a in b)
                         {
                             var cli = a.Value<uint>("СсылкаНаКонтрагента");
@@ -2331,27 +2331,27 @@ namespace Solberen.Marketing
                             decimal расход = a.Value<decimal?>("СуммаРасход") ?? 0;
                             decimal платеж = a.Value<decimal?>("СуммаПлатежа") ?? 0;
 
-                            var dirt = a.Value<string>("НаправлениеПлатежа");
+                            var direction = a.Value<string>("НаправлениеПлатежа");
                             decimal остаток = a.Value<decimal?>("СуммаОстатокНаСчете") ?? 0;
 
                             var param = new Dictionary<string, object>();
                             // Normalises the columns to the direction: income keeps Приход =
                             // payment with Расход cleared, and expense does the opposite.
-                            if (dirt == "Приход" && платеж != приход) param.Add("СуммаПриход", платеж);
-                            if (dirt == "Приход" && расход != 0) param.Add("СуммаРасход", null);
+                            if (direction == "Приход" && платеж != приход) param.Add("СуммаПриход", платеж);
+                            if (direction == "Приход" && расход != 0) param.Add("СуммаРасход", null);
 
-                            if (dirt == "Расход" && платеж != расход) param.Add("СуммаРасход", платеж);
-                            if(dirt == "Расход" && приход !=0) param.Add("СуммаПриход", null);
+                            if (direction == "Расход" && платеж != расход) param.Add("СуммаРасход", платеж);
+                            if(direction == "Расход" && приход !=0) param.Add("СуммаПриход", null);
 
                             // The running balance uses the columns as normalised above. For
                             // example, a total of 100 with an income of 50 whose Приход is empty
                             // gives 150.
-                            if (dirt == "Приход") { приход = платеж; расход = 0; }
-                            if (dirt == "Расход") { расход = платеж; приход = 0; }
-                            var oct = look[cli] + приход - расход;
-                            if (oct != остаток)
+                            if (direction == "Приход") { приход = платеж; расход = 0; }
+                            if (direction == "Расход") { расход = платеж; приход = 0; }
+                            var balance = look[cli] + приход - расход;
+                            if (balance != остаток)
                             {
-                                param.Add("СуммаОстатокНаСчете", oct);
+                                param.Add("СуммаОстатокНаСчете", balance);
                             }
 
                             // Each transfer is written once, with all of its corrections together,
@@ -2361,7 +2361,7 @@ namespace Solberen.Marketing
                                 balChange++;
                                 client.SetObjectValues(a.Value<uint>("id_object"), param);
                             }
-                            look[cli] = oct;
+                            look[cli] = balance;
                         }
                     }
 
@@ -2403,7 +2403,7 @@ namespace Solberen.Marketing
                             var look = new Dictionary<uint, decimal>();
                             // An account with no transfers at all gives an empty lookup, so every
                             // partner's non-null value for it is set to 0.
-                            if (has.ContainsKey(acc)) look = has[acc];
+                            if (balances.ContainsKey(acc)) look = balances[acc];
                             var db = a.Value<decimal?>(acc);
                             if (look.ContainsKey(cli))
                             {
@@ -2821,9 +2821,9 @@ namespace Solberen.Marketing
 
                 // Uses the old parent and count read before the move, decremented and floored at
                 // 0.
-                var старый_родитель = места.ValueOf<uint>("id_parent/ЗанятоМест") > 0 ? места.ValueOf<uint>("id_parent/ЗанятоМест") - 1 : 0;
+                var занято_у_старого_родителя = места.ValueOf<uint>("id_parent/ЗанятоМест") > 0 ? места.ValueOf<uint>("id_parent/ЗанятоМест") - 1 : 0;
 
-                client.SetObjectValue(места.ValueOf<uint>("id_parent"), "ЗанятоМест", старый_родитель);
+                client.SetObjectValue(места.ValueOf<uint>("id_parent"), "ЗанятоМест", занято_у_старого_родителя);
             }
         }
 

@@ -114,7 +114,7 @@ namespace Solberen.Marketing
         /// <summary>
         /// Takes the same two arguments as MomentBonusLS and PartnerBonusLS, in the same order.
         /// </summary>
-        public static readonly Dictionary<string, string> PersonalСuratorLS = new Dictionary<string, string>
+        public static readonly Dictionary<string, string> PersonalCuratorLS = new Dictionary<string, string>
         {
             {LanguageCode.ru.ToString() , "Бонус Персональный куратор по Партнерской программе, уровень {0} за партнера {1}"},
             {LanguageCode.en.ToString() , "Bonus 'Persona curator' under the Affiliate program, level {0} for the partner {1}"}
