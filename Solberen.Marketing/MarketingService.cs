@@ -812,7 +812,7 @@ namespace Solberen.Marketing
                 // A partner's own promo code is tried first; a coupon code is the fallback.
                 var контрагент = DataService.GetClientByPromoCode(Промокод);
                 // A null partner yields 0, which triggers the coupon lookup.
-                var ссылкаНаКонтрагента = (uint)(контрагент?.id_object ?? 0);
+                var ссылкаНаКонтрагента = контрагент?.id_object ?? 0;
                 if (ссылкаНаКонтрагента == 0)
                 {
                     // For a coupon code, the owner of the coupon becomes the buyer.
@@ -858,9 +858,9 @@ namespace Solberen.Marketing
                         var sumRew = Math.Round(СуммаВВалюте / rate, 2);
                         //Активация стартового пакета
                         if (АктивироватьЛС)
-                            sumRew -= 500M;
+                            sumRew -= ПервоначальныйВзносЛС;
                         else if (ПериодЛС > 0)
-                            sumRew -= 100M * ПериодЛС;
+                            sumRew -= ЕжемесячныйВзносЛС * ПериодЛС;
 
                         // A fee larger than the payment gives a reward base of 0, so no
                         // qualification points are credited.
@@ -2230,9 +2230,7 @@ namespace Solberen.Marketing
 
                             // Each step adds the debit and subtracts the credit. For example, 100
                             // + 50 − 20 = 130; a stored 120 would be rewritten to 130.
-                            var дебет = перевод.DebetSum.GetValueOrDefault() + БалансПосленейЗаписи;
-                            var кредит = (дебет - перевод.CreditSum.GetValueOrDefault());
-                            БалансПосленейЗаписи = кредит;
+                            БалансПосленейЗаписи = перевод.DebetSum.GetValueOrDefault() + БалансПосленейЗаписи - перевод.CreditSum.GetValueOrDefault();
 
                             if (БалансКоторыйДолженБыл != БалансПосленейЗаписи.GetValueOrDefault())
                             {
@@ -2266,7 +2264,7 @@ namespace Solberen.Marketing
             var processId = DataService.StartProcess($"Пересчет остатков {DateTime.Today:d}", user);
             try
             {
-                var ЛичнаяСтруктура = DataService.GetClients(5, 0);
+                var ЛичнаяСтруктура = DataService.GetClients(_КОМПАНИЯ, 0);
                 var Переводы = DataService.GetInnerTransfers(DefaultAccount);
                 ИсправитьОстаткиНаСчетах(ЛичнаяСтруктура, Переводы, user);
                 DataService.FinishProcess(processId, "", false);
@@ -2435,7 +2433,7 @@ namespace Solberen.Marketing
         {
             var таблица_переводов = DataService.GetInnerTransfers(accountName);
 
-            var данных_контрагентов = DataService.GetClients(5, 0);
+            var данных_контрагентов = DataService.GetClients(_КОМПАНИЯ, 0);
 
             var sb = new StringBuilder();
 

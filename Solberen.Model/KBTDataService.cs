@@ -374,7 +374,7 @@ namespace Solberen.Model
                 var senderTransferRef = ds.AddInnerTransfer(accountName, TransferDirection.Debit, refToOrganization, refToPartner, receiver.id_object, 0, "Перевод средств", date, Convert.ToDouble(sum), PaymentMethod.Transfer, desc + " (для " + receiver.ObjectName + ")", null, user);
 
                 //Кредит другого счета - получателя
-                var receiverTransferRef = ds.AddInnerTransfer("Остаток.ВнутреннийСчет", TransferDirection.Credit, refToOrganization, receiver.id_object, refToPartner, 0, "Перевод средств", date, Convert.ToDouble(sum), PaymentMethod.Transfer, desc + " (от " + sender.ObjectName + ")", null, user);
+                ds.AddInnerTransfer("Остаток.ВнутреннийСчет", TransferDirection.Credit, refToOrganization, receiver.id_object, refToPartner, 0, "Перевод средств", date, Convert.ToDouble(sum), PaymentMethod.Transfer, desc + " (от " + sender.ObjectName + ")", null, user);
 
                 return senderTransferRef;
             }

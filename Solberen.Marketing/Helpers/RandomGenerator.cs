@@ -81,8 +81,7 @@ namespace Solberen.Marketing.Helpers
             
             for (var i = 0; i < stringCount; i++)
             {
-                var ss = GenerateString(stringLength, transformType);
-                outputList.Add(ss);
+                outputList.Add(GenerateString(stringLength, transformType));
             }
 
             return outputList;
